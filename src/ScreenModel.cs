@@ -1,0 +1,26 @@
+using System;
+using System.Drawing;
+
+namespace BipFlowSetup
+{
+    internal sealed class ScreenModel
+    {
+        public ScreenKind Kind;
+        public bool Update, Reinstall;
+        public Case Block;
+        public string Installed, LicenseUntil;
+        public int Code;
+        public double ShownAt;
+    }
+
+    /// <summary>
+    /// Hand starts true; Rect and Click have no defaults.
+    /// </summary>
+    internal sealed class Hit
+    {
+        public string Id;
+        public RectangleF Rect;
+        public Action Click;
+        public bool Hand = true;
+    }
+}
