@@ -9,6 +9,9 @@ using BipFlowSetup;
 
 namespace BipFlowSetup
 {
+    // O caso que a decisão escolhe; sai em minúsculas em decision.json.
+    enum Case { New, Update, Same, Downgrade, License, Caixa, Running }
+
     /// <summary>
     /// One uninstall registry entry accepted as the app. Folder stays null when no registry value
     /// yields a path.
@@ -143,7 +146,7 @@ namespace BipFlowSetup
 
             Case? blocked = d.Blocker();
             // With no blocker, a registry entry means update and no entry means new install.
-            d.Case = blocked ?? (d.Installed != null ? Case.Versionable : Case.New);
+            d.Case = blocked ?? (d.Installed != null ? Case.Update : Case.New);
             return d;
         }
 

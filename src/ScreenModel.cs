@@ -3,6 +3,20 @@ using System.Drawing;
 
 namespace BipFlowSetup
 {
+    internal enum ScreenKind { Welcome, Installing, Done, Same, Blocked, Error }
+
+    // O que a tela pede à janela.
+    internal interface IHost
+    {
+        void Changed();
+        void CloseWindow();
+        /// <summary>
+        /// Null when the user cancels.
+        /// </summary>
+        string PickFolder(string startIn);
+        void Launch(string folder);
+    }
+
     internal sealed class ScreenModel
     {
         public ScreenKind Kind;

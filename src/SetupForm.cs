@@ -107,13 +107,16 @@ namespace BipFlowSetup
                 // One-shot timer: it disposes itself and presses Enter once, a second after
                 // showing.
                 Timer auto = new Timer { Interval = 1000 };
-                auto.Tick += delegate { auto.Dispose(); view.Key(Keys.Enter); };
+                auto.Tick += delegate { auto.Dispose(); view.Now = clock.Elapsed.TotalSeconds; view.Key(Keys.Enter); };
                 auto.Start();
             }
         }
 
         protected override void WndProc(ref Message m)
         {
+            // Input can arrive while the timer is stopped, so the view's clock is brought up to
+            // date first; a screen change then starts now instead of in the past.
+            view.Now = clock.Elapsed.TotalSeconds;
             const int WM_DPICHANGED = 0x02E0;
             if (m.Msg == WM_DPICHANGED)
             {

@@ -7,6 +7,8 @@ using System.Globalization;
 
 namespace BipFlowSetup
 {
+    internal enum Weight { Regular, Semibold, Bold, Black }
+
     // Segoe UI, com o Semibold e o Black nas famílias próprias quando instaladas; senão, Bold.
     static class Fonts
     {
