@@ -75,7 +75,7 @@ namespace BipFlowSetup
             ScreenModel update = Screen(ScreenKind.Welcome, dec);
             update.Update = true;
             Save(v, dir, "welcome-update", update);
-            v.SnapshotScreen(update);
+            // The news opens over the update screen that Save has just set up.
             v.SnapshotNews();
             Render(v, dir, "news");
             // One still a slide, the progress rising.
