@@ -223,6 +223,7 @@ namespace BipFlowSetup
             {
                 case Keys.Enter: case Keys.Escape: case Keys.Space:
                 case Keys.PageUp: case Keys.PageDown: case Keys.End: case Keys.Home: case Keys.Up: case Keys.Down:
+                    view.Now = clock.Elapsed.TotalSeconds;
                     view.Key(keyData);
                     return true;
             }

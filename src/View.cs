@@ -315,7 +315,9 @@ namespace BipFlowSetup
             // A click fires only if the button is released over the same target it was pressed on.
             // Moving off the target before release cancels it.
             pressId = hit != null ? hit.Id : null;
-            if (hit != null && hit.Id == "news-thumb") { draggingThumb = true; dragStartY = y; dragStartScroll = newsScroll; }
+            // The press's y also tells a click on the news track which way to page.
+            dragStartY = y;
+            if (hit != null && hit.Id == "news-thumb") { draggingThumb = true; dragStartScroll = newsScroll; }
             return hit != null;
         }
 
@@ -1001,7 +1003,7 @@ namespace BipFlowSetup
                 p.FillRound(thumb, 2.5f, Palette.WithAlpha(Color.White, lit ? 0.45 : 0.25));
                 if (newsOpen)
                 {
-                    AddHit("news-track", new RectangleF(area.Right + 4, area.Y, 17, area.Height), () => ScrollNews(newsScroll < newsThumbY - area.Y ? 260 : -260));
+                    AddHit("news-track", new RectangleF(area.Right + 4, area.Y, 17, area.Height), () => ScrollNews(dragStartY > newsThumbY ? 260 : -260));
                     // The empty action makes the thumb count as clickable, which gives it hover.
                     // It is added after the track, so it wins where the two overlap. Dragging
                     // starts in MouseDown.

@@ -13,7 +13,7 @@ using View = BipFlowSetup.View;
 
 public class InstallTests
 {
-    sealed class Host : IHost
+    internal sealed class Host : IHost
     {
         public string Launched;
         public bool Closed;
@@ -23,9 +23,12 @@ public class InstallTests
         public void Launch(string folder) { Launched = folder; }
     }
 
-    static InstallJob Run(string folder)
+    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BipFlow";
+
+    static InstallJob Run(string folder) { return Run(new InstallJob(false, 0, folder, folder)); }
+
+    static InstallJob Run(InstallJob job)
     {
-        InstallJob job = new InstallJob(false, 0, folder, folder);
         job.Start();
         Stopwatch waited = Stopwatch.StartNew();
         while (!job.Finished && waited.Elapsed.TotalSeconds < 60) Thread.Sleep(100);
@@ -33,13 +36,12 @@ public class InstallTests
         return job;
     }
 
-    [Fact]
-    public void Real_job_installs_through_the_package_and_registers_it()
+    // Runs the job as View.StartInstall makes it and checks what it leaves in the folder.
+    static void Installs(string folder, string customFolder)
     {
-        string folder = Path.Combine(DetectionTests.TempDir(), "BipFlow");
         try
         {
-            InstallJob job = Run(folder);
+            InstallJob job = Run(new InstallJob(false, 0, folder, customFolder));
             Assert.Equal(0, job.ExitCode);
             Assert.True(File.Exists(Path.Combine(folder, "BipFlow.exe")));
             Assert.True(job.Estimate() > 0.9);
@@ -47,7 +49,28 @@ public class InstallTests
             Assert.Equal(folder, app.Folder);
             Assert.Equal(BuildInfo.Version, app.Version);
         }
-        finally { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BipFlow", false); }
+        finally { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false); }
+    }
+
+    [Fact]
+    public void Real_job_installs_through_the_package_and_registers_it()
+    {
+        string folder = Path.Combine(DetectionTests.TempDir(), "BipFlow");
+        Installs(folder, folder);
+    }
+
+    [Fact]
+    public void Update_job_installs_into_the_folder_of_the_registered_copy()
+    {
+        string folder = Path.Combine(DetectionTests.TempDir(), "Lojas");
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(UninstallKey))
+        {
+            k.SetValue("DisplayName", "BipFlow 0.4.1");
+            k.SetValue("DisplayVersion", "0.4.1");
+            k.SetValue("InstallLocation", folder);
+        }
+        // An update passes no folder to the package.
+        Installs(folder, null);
     }
 
     [Fact]

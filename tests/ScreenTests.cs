@@ -65,6 +65,27 @@ public class ScreenTests
     }
 
     [Fact]
+    public void A_click_on_the_news_track_pages_toward_the_click()
+    {
+        View v = new View(new Options(), new InstallTests.Host(), Update());
+        v.SnapshotScreen(new ScreenModel { Kind = ScreenKind.Welcome, Update = true, Installed = "0.4.1" });
+        v.SnapshotNews();
+        Func<string, float> field = n => (float)typeof(View).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(v);
+        // The track lies at x 700 to 717; each click is painted before the next reads the thumb.
+        Action<float> click = y =>
+        {
+            v.MouseDown(708, y);
+            v.MouseUp(708, y);
+            Render(v).Dispose();
+        };
+        Render(v).Dispose();
+        click(field("newsThumbY") + field("newsThumbH") + 4);
+        Assert.True(field("newsScroll") > 0);
+        click(field("newsThumbY") - 4);
+        Assert.Equal(0, field("newsScroll"));
+    }
+
+    [Fact]
     public void Wrap_and_EllipsizeMiddle_keep_within_the_width()
     {
         Painter p = new Painter(Graphics.FromImage(new Bitmap(1, 1)), 1.5f);
@@ -111,6 +132,22 @@ public class ScreenTests
     }
 
     [Fact]
+    public void Enter_after_the_window_was_idle_starts_the_install_now()
+    {
+        Options opt = new Options { Simulated = true, NoInstalled = true, Demo = true, AppData = DetectionTests.TempDir(), RunningOverride = false, NoActivate = true };
+        using (Form f = new SetupForm(opt, Detection.Decide(opt)))
+        {
+            f.Show();
+            Application.DoEvents();
+            // No message reaches the window while this thread sleeps, as when it is idle.
+            System.Threading.Thread.Sleep(1500);
+            Invoke(f, "ProcessCmdKey", new Message(), Keys.Enter);
+            object v = typeof(SetupForm).GetField("view", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+            Assert.True((double)typeof(View).GetField("transStart", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(v) > 1.4);
+        }
+    }
+
+    [Fact]
     public void Window_opens_and_closes_by_the_button_and_escape()
     {
         Options opt = new Options { Simulated = true, NoInstalled = true, AppData = DetectionTests.TempDir(), RunningOverride = false, NoActivate = true };
@@ -122,6 +159,8 @@ public class ScreenTests
             Application.DoEvents();
             Assert.Equal("Instalar o BipFlow", f.Text);
             Assert.Equal(new Size(760, 480), f.ClientSize);
+            // The placeholder app.ico is 16x16; the form's default icon is larger.
+            Assert.Equal(new Size(16, 16), f.Icon.Size);
             // A press on the body goes to the system as a title-bar press, which does nothing here.
             Invoke(f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 300, 0));
             Invoke(f, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 300, 300, 0));

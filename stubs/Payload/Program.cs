@@ -1,9 +1,10 @@
 // Stand-in do pacote do instalador do BipFlow, que é feito em outro lugar e não está aqui.
 // Aceita /VERYSILENT /SUPPRESSMSGBOXES /NORESTART e /DIR="pasta" (as outras opções são
-// ignoradas), instala na pasta dada ou na pasta padrão por usuário, grava BipFlow.exe (uma cópia
-// de si) e os dados do programa até BuildInfo.ExpectedInstallBytes, registra o desinstalador do
-// usuário e sai com 0; uma falha sai com 1. Rodando com o nome BipFlow.exe, faz as vezes do
-// programa: uma janela pequena com o nome e a versão.
+// ignoradas), instala na pasta dada, senão na InstallLocation do desinstalador que ele mesmo
+// registra, senão na pasta padrão por usuário; grava BipFlow.exe (uma cópia de si) e os dados do
+// programa até BuildInfo.ExpectedInstallBytes, registra o desinstalador do usuário e sai com 0;
+// uma falha sai com 1. Rodando com o nome BipFlow.exe, faz as vezes do programa: uma janela
+// pequena com o nome e a versão.
 using System;
 using System.IO;
 using System.Reflection;
@@ -26,9 +27,16 @@ namespace BipFlowSetup
                 Application.Run(window);
                 return 0;
             }
-            // Pasta padrão da instalação por usuário, a mesma de Detection.DefaultFolder.
+            // Sem /DIR, a pasta do desinstalador que ele mesmo registra, se houver; senão a pasta
+            // padrão da instalação por usuário, a mesma de Detection.DefaultFolder.
+            const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BipFlow";
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string folder = Path.Combine(Path.Combine(local, "Programs"), "BipFlow");
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(UninstallKey))
+            {
+                string location = k == null ? null : k.GetValue("InstallLocation") as string;
+                if (!string.IsNullOrEmpty(location)) folder = location;
+            }
             foreach (string a in args)
                 if (a.StartsWith("/DIR=", StringComparison.OrdinalIgnoreCase)) folder = a.Substring(5).Trim('"');
             try
@@ -46,7 +54,7 @@ namespace BipFlowSetup
                         f.Flush();
                         Thread.Sleep(150);
                     }
-                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BipFlow"))
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(UninstallKey))
                 {
                     k.SetValue("DisplayName", "BipFlow " + BuildInfo.Version);
                     k.SetValue("DisplayVersion", BuildInfo.Version);
