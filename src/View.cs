@@ -144,8 +144,9 @@ namespace BipFlowSetup
             var f = host.PickFolder(chosenFolder ?? Detection.DefaultFolder());
             if (string.IsNullOrEmpty(f)) return;
             // The trailing backslash is trimmed so GetFileName sees the last folder name. For
-            // example, "D:\Lojas\" becomes "D:\Lojas" and then "D:\Lojas\BipFlow".
-            f = f.TrimEnd('\\');
+            // example, "D:\Lojas\" becomes "D:\Lojas" and then "D:\Lojas\BipFlow". A drive's root
+            // keeps it, so "D:\" gives "D:\BipFlow" and not the drive-relative "D:BipFlow".
+            if (!f.EndsWith(":\\")) f = f.TrimEnd('\\');
             // Se a pasta escolhida não se chama BipFlow, o instalador usa uma BipFlow dentro dela.
             if (!string.Equals(System.IO.Path.GetFileName(f), "BipFlow", StringComparison.OrdinalIgnoreCase))
                 f = System.IO.Path.Combine(f, "BipFlow");

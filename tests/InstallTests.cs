@@ -17,9 +17,10 @@ public class InstallTests
     {
         public string Launched;
         public bool Closed;
+        public string Picked;
         public void Changed() { }
         public void CloseWindow() { Closed = true; }
-        public string PickFolder(string startIn) { return null; }
+        public string PickFolder(string startIn) { return Picked; }
         public void Launch(string folder) { Launched = folder; }
     }
 

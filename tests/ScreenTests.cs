@@ -86,6 +86,24 @@ public class ScreenTests
     }
 
     [Fact]
+    public void A_picked_folder_gets_BipFlow_inside_it_even_at_a_drive_root()
+    {
+        InstallTests.Host host = new InstallTests.Host();
+        Options opt = new Options { Simulated = true, NoInstalled = true, AppData = DetectionTests.TempDir(), RunningOverride = false };
+        View v = new View(opt, host, Detection.Decide(opt));
+        FieldInfo chosen = typeof(View).GetField("chosenFolder", BindingFlags.Instance | BindingFlags.NonPublic);
+        // The folder link sits at the left of the button row.
+        foreach (var pick in new[] { new[] { @"D:\Lojas\", Path.Combine(@"D:\Lojas", "BipFlow") }, new[] { @"D:\", Path.Combine(@"D:\", "BipFlow") } })
+        {
+            host.Picked = pick[0];
+            Render(v).Dispose();
+            v.MouseDown(40, 418);
+            v.MouseUp(40, 418);
+            Assert.Equal(pick[1], chosen.GetValue(v));
+        }
+    }
+
+    [Fact]
     public void Wrap_and_EllipsizeMiddle_keep_within_the_width()
     {
         Painter p = new Painter(Graphics.FromImage(new Bitmap(1, 1)), 1.5f);
