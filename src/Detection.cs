@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Microsoft.Win32;
-using BipFlowSetup;
 
 namespace BipFlowSetup
 {
