@@ -521,7 +521,7 @@ namespace BipFlowSetup
             float tw = p.Measure(label, Weight.Regular, 14);
             // Rounds the thickness to whole steps of 1/S, never less than one. For example, S of
             // 1.25 gives 0.8.
-            float pw = Math.Max(1, (float)Math.Round((double)p.S)) / p.S;
+            float pw = Math.Max(1, (float)Math.Round(p.S)) / p.S;
             p.FillRect(new RectangleF(x, baseline + 3 - pw / 2 + 0.5f / p.S, tw, pw), c);  // sublinhado de 1 pixel
             // The target is padded 4 on each side and 6 above and below, to be easier to hit than
             // the thin text.
@@ -717,7 +717,7 @@ namespace BipFlowSetup
             Color painInk = Palette.WithAlpha(Color.White, 0.7);
             float baseline = p.Text(item.Pain, Weight.Regular, 17, painInk, textX, y, painLh);
             float painW = p.Measure(item.Pain, Weight.Regular, 17);
-            float pw = Math.Max(1, (float)Math.Round((double)p.S)) / p.S;
+            float pw = Math.Max(1, (float)Math.Round(p.S)) / p.S;
             // The strike line sits 4.59 above the baseline, through the middle of the lowercase
             // letters.
             p.FillRect(new RectangleF(textX, baseline - 4.59f - pw / 2, painW, pw), Palette.WithAlpha(Color.White, 0.45));
