@@ -58,7 +58,7 @@ namespace BipFlowSetup
         /// <summary>
         /// Example: 144 dpi gives scale 1.5 and a 1140x720 window.
         /// </summary>
-        private static Size WindowSize(float s) { return new Size((int)Math.Round(760 * s), (int)Math.Round(480 * s)); }
+        private static Size WindowSize(float s) { return new Size((int)Math.Round(View.W * s), (int)Math.Round(View.H * s)); }
 
         private static Icon LoadIcon()
         {

@@ -12,7 +12,7 @@ namespace BipFlowSetup
         // A área do conteúdo, na unidade do desenho (a janela tem 760 por 480).
         public const float W = 760f;
         public const float H = 480f;
-        const float StageX = 36f, StageR = W - 36f, StageTop = 96f, StageBottom = 444f;
+        const float StageX = 36f, StageR = W - StageX, StageTop = 96f, StageBottom = 444f;
         const float CenterX = W / 2f;
         /// <summary>
         /// 393.39; button tops share this line on every screen.
@@ -484,9 +484,8 @@ namespace BipFlowSetup
         // y e a altura do botão são a mesma em toda tela, para o clique não pular.
         void Button(Painter p, string id, string label, bool green, float x, float y, Action click, bool active)
         {
-            // 50.61 equals StageBottom - ButtonY, so every button's bottom sits on the stage
-            // bottom at 444.
-            float w = ButtonWidth(p, label, green), h = 50.61f;
+            // Every button's bottom sits on the stage bottom at 444.
+            float w = ButtonWidth(p, label, green), h = StageBottom - ButtonY;
 
             double pm = active ? HoverOf(id) : 0;
             float lift = (float)(-2 * Ease.Css(pm));      // o realce empurra o botão 2 px para cima
@@ -572,7 +571,7 @@ namespace BipFlowSetup
                 p.FillRound(r, 10, Palette.WithAlpha(Color.White, 0.08));
                 p.StrokeRound(r, 10, Palette.WithAlpha(Color.White, 0.12), 1);
                 p.Image(chipImg[i], ckX + chipPadX, y + (chipH - chipIcon) / 2, chipIcon, chipIcon);
-                p.Text(chips[i], Weight.Regular, 14, Palette.WithAlpha(Color.White, 0.85), ckX + chipPadX + chipIcon + chipGap, y + 9, chipLh);
+                p.Text(chips[i], Weight.Regular, chipFont, Palette.WithAlpha(Color.White, 0.85), ckX + chipPadX + chipIcon + chipGap, y + 9, chipLh);
                 ckX += r.Width + 10;
             }
 
@@ -638,7 +637,7 @@ namespace BipFlowSetup
             string pctTxt = pct + "%";
             p.Text(pctTxt, Weight.Bold, 14, Color.White, StageR - p.Measure(pctTxt, Weight.Bold, 14), labelY, lhS);
 
-            var bar = new RectangleF(StageX, StageBottom - 12, StageR - StageX, 12);
+            var bar = new RectangleF(StageX, barY, StageR - StageX, 12);
             p.FillRound(bar, 6, Palette.WithAlpha(Color.White, 0.12));
             float fillW = (float)(bar.Width * Math.Min(1, shown));
             // Fills under half a unit are skipped; the rounded path would be degenerate.
