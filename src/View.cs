@@ -191,8 +191,7 @@ namespace BipFlowSetup
             // The machine is read again after the process, so a block screen shows the current
             // installed version and licence date. Exit codes 3, 4 and 5 map to their block
             // screens, and any other code to the error screen.
-            var d = Detection.Decide(opt);        // releitura da instalação depois do processo
-            Dec = d;
+            Dec = Detection.Decide(opt);        // releitura da instalação depois do processo
             switch (code)
             {
                 case 3: ShowBlocked(Case.License); break;
@@ -207,10 +206,9 @@ namespace BipFlowSetup
             // Read before Show replaces cur.
             bool wasUpdate = cur.Update, reinstall = cur.Reinstall;
             // A pasta escolhida; sem ela, a pasta onde o BipFlow já estava, ou a sugerida.
-            var folderUsed = chosenFolder ?? (Dec.Installed != null ? Dec.Installed.Folder : null) ?? Detection.DefaultFolder();
+            launchFolder = chosenFolder ?? (Dec.Installed != null ? Dec.Installed.Folder : null) ?? Detection.DefaultFolder();
             job = null;
             // Fora do ensaio, vale a pasta onde o BipFlow ficou de fato no disco.
-            launchFolder = folderUsed;
             // In demo or simulated runs nothing was really installed, so the computed folder
             // stands.
             if (!opt.Simulated && !opt.Demo)
@@ -439,11 +437,10 @@ namespace BipFlowSetup
             bool enabled = CanClose;
             if (enabled && hoverId == "close") p.FillRound(r, 6, Palette.WithAlpha(Color.White, 0.12));
             Color ink = Palette.WithAlpha(Color.White, enabled ? 0.75 : 0.28);
-            float s = 14f / 12f;
             float llx = r.X + (r.Width - 14) / 2f, lly = r.Y + (r.Height - 14) / 2f;
             float k = 7f / 12f;
-            p.Line(llx + 6 * k, lly + 6 * k, llx + 18 * k, lly + 18 * k, ink, s);
-            p.Line(llx + 18 * k, lly + 6 * k, llx + 6 * k, lly + 18 * k, ink, s);
+            p.Line(llx + 6 * k, lly + 6 * k, llx + 18 * k, lly + 18 * k, ink, 2 * k);
+            p.Line(llx + 18 * k, lly + 6 * k, llx + 6 * k, lly + 18 * k, ink, 2 * k);
             // The close target exists only when closing is allowed. During an install the button
             // is drawn dim and does nothing.
             if (enabled) AddHit("close", r, Close);
@@ -543,9 +540,8 @@ namespace BipFlowSetup
             string[] chipImg = { "fact-shield", "fact-check" };
 
             float y = StageTop + 26;                                   // 122
-            float fixW = StageR - StageX;
             float titleLh = NormalLH(p, Weight.Black, 34);
-            foreach (string l in p.Wrap(title, Weight.Black, 34, fixW))
+            foreach (string l in p.Wrap(title, Weight.Black, 34, StageR - StageX))
             {
                 p.Text(l, Weight.Black, 34, Color.White, StageX, y, titleLh);
                 y += titleLh;
