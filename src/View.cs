@@ -437,10 +437,10 @@ namespace BipFlowSetup
             bool enabled = CanClose;
             if (enabled && hoverId == "close") p.FillRound(r, 6, Palette.WithAlpha(Color.White, 0.12));
             Color ink = Palette.WithAlpha(Color.White, enabled ? 0.75 : 0.28);
-            float llx = r.X + (r.Width - 14) / 2f, lly = r.Y + (r.Height - 14) / 2f;
+            float iconX = r.X + (r.Width - 14) / 2f, iconY = r.Y + (r.Height - 14) / 2f;
             float k = 7f / 12f;
-            p.Line(llx + 6 * k, lly + 6 * k, llx + 18 * k, lly + 18 * k, ink, 2 * k);
-            p.Line(llx + 18 * k, lly + 6 * k, llx + 6 * k, lly + 18 * k, ink, 2 * k);
+            p.Line(iconX + 6 * k, iconY + 6 * k, iconX + 18 * k, iconY + 18 * k, ink, 2 * k);
+            p.Line(iconX + 18 * k, iconY + 6 * k, iconX + 6 * k, iconY + 18 * k, ink, 2 * k);
             // The close target exists only when closing is allowed. During an install the button
             // is drawn dim and does nothing.
             if (enabled) AddHit("close", r, Close);
@@ -484,8 +484,8 @@ namespace BipFlowSetup
             // Every button's bottom sits on the stage bottom at 444.
             float w = ButtonWidth(p, label, green), h = StageBottom - ButtonY;
 
-            double pm = active ? HoverOf(id) : 0;
-            float lift = (float)(-2 * Ease.Css(pm));      // o realce empurra o botão 2 px para cima
+            double hoverLevel = active ? HoverOf(id) : 0;
+            float lift = (float)(-2 * Ease.Css(hoverLevel));      // o realce empurra o botão 2 px para cima
 
             var rect = new RectangleF(x, y + lift, w, h);
             if (green)
@@ -495,7 +495,7 @@ namespace BipFlowSetup
             }
             else
             {
-                p.FillRound(rect, 12, Palette.WithAlpha(Color.White, 0.10 + 0.05 * pm));
+                p.FillRound(rect, 12, Palette.WithAlpha(Color.White, 0.10 + 0.05 * hoverLevel));
             }
             Weight fw = green ? Weight.Bold : Weight.Semibold;
             float tw = p.Measure(label, fw, 17);
@@ -511,8 +511,8 @@ namespace BipFlowSetup
         {
             float lh = NormalLH(p, Weight.Regular, 14);
             float top = centerY - lh / 2;
-            double pm = active ? HoverOf(id) : 0;
-            Color c = Palette.WithAlpha(Color.White, 0.7 + 0.25 * pm);
+            double hoverLevel = active ? HoverOf(id) : 0;
+            Color c = Palette.WithAlpha(Color.White, 0.7 + 0.25 * hoverLevel);
             float baseline = p.Text(label, Weight.Regular, 14, c, x, top, lh);
             float tw = p.Measure(label, Weight.Regular, 14);
             // Rounds the thickness to whole steps of 1/S, never less than one. For example, S of
@@ -555,7 +555,7 @@ namespace BipFlowSetup
             y += 26;
 
             // Selos lado a lado, cada um da largura do seu texto.
-            float ckX = StageX;
+            float chipX = StageX;
             float chipFont = 14f, chipIcon = 16f, chipGap = 8f, chipPadX = 13f;
             float chipLh = NormalLH(p, Weight.Regular, chipFont);
             float chipH = 9 * 2 + chipLh;
@@ -563,12 +563,12 @@ namespace BipFlowSetup
             {
                 float tw = p.Measure(chips[i], Weight.Regular, chipFont);
                 // Width is 13 + 16 + 8 + text + 13, that is 50 plus the text width.
-                var r = new RectangleF(ckX, y, chipPadX * 2 + chipIcon + chipGap + tw, chipH);
+                var r = new RectangleF(chipX, y, chipPadX * 2 + chipIcon + chipGap + tw, chipH);
                 p.FillRound(r, 10, Palette.WithAlpha(Color.White, 0.08));
                 p.StrokeRound(r, 10, Palette.WithAlpha(Color.White, 0.12), 1);
-                p.Image(chipImg[i], ckX + chipPadX, y + (chipH - chipIcon) / 2, chipIcon, chipIcon);
-                p.Text(chips[i], Weight.Regular, chipFont, Palette.WithAlpha(Color.White, 0.85), ckX + chipPadX + chipIcon + chipGap, y + 9, chipLh);
-                ckX += r.Width + 10;
+                p.Image(chipImg[i], chipX + chipPadX, y + (chipH - chipIcon) / 2, chipIcon, chipIcon);
+                p.Text(chips[i], Weight.Regular, chipFont, Palette.WithAlpha(Color.White, 0.85), chipX + chipPadX + chipIcon + chipGap, y + 9, chipLh);
+                chipX += r.Width + 10;
             }
 
             // Botão à direita; à esquerda, na altura dele, a ligação das novidades ou da pasta.
@@ -945,10 +945,10 @@ namespace BipFlowSetup
             var closeR = new RectangleF(panel.Right - 16 - 34, titleY + (titleLh - 32) / 2, 34, 32);
             if (newsOpen && hoverId == "news-close") p.FillRound(closeR, 8, Palette.WithAlpha(Color.White, 0.12));
             float k = 2f / 3f;
-            float llx = closeR.X + (closeR.Width - 16) / 2, lly = closeR.Y + (closeR.Height - 16) / 2;
+            float iconX = closeR.X + (closeR.Width - 16) / 2, iconY = closeR.Y + (closeR.Height - 16) / 2;
             Color ink = Palette.WithAlpha(Color.White, 0.8);
-            p.Line(llx + 6 * k, lly + 6 * k, llx + 18 * k, lly + 18 * k, ink, 2 * k);
-            p.Line(llx + 18 * k, lly + 6 * k, llx + 6 * k, lly + 18 * k, ink, 2 * k);
+            p.Line(iconX + 6 * k, iconY + 6 * k, iconX + 18 * k, iconY + 18 * k, ink, 2 * k);
+            p.Line(iconX + 18 * k, iconY + 6 * k, iconX + 6 * k, iconY + 18 * k, ink, 2 * k);
 
             float top = titleY + titleLh + 16;
             var area = new RectangleF(panel.X + 28, top, panel.Width - 28 - 40, panel.Bottom - 20 - top);
