@@ -171,17 +171,17 @@ namespace BipFlowSetup
                 float sum = 0;
                 // The window for position 0 is [-r, r]. Each step then adds i+r+1 and drops i-r.
                 for (int k = -r; k <= r; k++)
-                    sum += At(src, w, horizontal, line, Clamp(k, len));
+                    sum += At(src, w, horizontal, line, IndexOrNone(k, len));
                 for (int i = 0; i < len; i++)
                 {
                     int at = horizontal ? line * w + i : i * w + line;
                     dst[at] = sum * inv;
-                    sum += At(src, w, horizontal, line, Clamp(i + r + 1, len)) - At(src, w, horizontal, line, Clamp(i - r, len));
+                    sum += At(src, w, horizontal, line, IndexOrNone(i + r + 1, len)) - At(src, w, horizontal, line, IndexOrNone(i - r, len));
                 }
             }
         }
 
-        static int Clamp(int i, int len)
+        static int IndexOrNone(int i, int len)
         {
             // Any index outside 0..len-1 becomes -1, which At reads as zero.
             return i < 0 ? -1 : (i >= len ? -1 : i);
