@@ -660,7 +660,7 @@ namespace BipFlowSetup
                         // rounded fill.
                         float x = (float)(-1 + 2 * Ease.InOut(t)) * dfill.Width;
                         var glow = new RectangleF(dfill.X + x, dfill.Y, dfill.Width, dfill.Height);
-                        var prev = p.G.Save();
+                        var state = p.G.Save();
                         p.G.SetClip(path, CombineMode.Intersect);
                         using (var b = new LinearGradientBrush(new RectangleF(glow.X - 1, glow.Y, glow.Width + 2, glow.Height), Color.Transparent, Color.Transparent, LinearGradientMode.Horizontal))
                         {
@@ -670,7 +670,7 @@ namespace BipFlowSetup
                             b.InterpolationColors = blend;
                             p.G.FillRectangle(b, glow);
                         }
-                        p.G.Restore(prev);
+                        p.G.Restore(state);
                     }
                 }
             }
